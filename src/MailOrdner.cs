@@ -1,0 +1,16 @@
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace NorriRex.Kern;
+
+/// <summary>Ein einzelner Mailordner eines Kontos mit den UIDs seiner Nachrichten.</summary>
+public sealed class MailOrdner
+{
+    /// <summary>
+    /// All strings start empty rather than null.
+    /// </summary>
+    public string Konto = "", Adresse = "", Ordner = "", Rolle = "";
+    public List<uint> Uids = new();
+    public long Bytes;
+}
