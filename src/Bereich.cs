@@ -408,6 +408,78 @@ public sealed class Bereich
         return erg;
     }
 
+    /// <summary>Löscht, was Suchen fand und nicht ausgeschlossen ist.</summary>
+    public Reinigung Aufraeumen(Ergebnis r, Einstellungen e, Fortschritt melden, System.Threading.CancellationToken abbruch)
+    {
+        // Ohne Administrator lässt sich nichts für den Neustart vormerken.
+        var z = new Reinigung { Id = Id, Neustart = Neustart && NorriRex.Kern.Win.IstAdmin() };
+        switch (Art)
+        {
+            case "papierkorb":
+                if (NorriRex.Kern.Win.PapierkorbLeeren()) { z.Frei = r.Bytes; z.Dateien = r.Anzahl; }
+                else z.Fehler++;
+                return z;
+            case "mail":
+            case "mailserver":
+                LanvedorMail.Aufraeumen(this, r, z, e, abbruch);
+                return z;
+            case "komponenten":
+                var laufwerk = new DriveInfo(Path.GetPathRoot(Environment.SystemDirectory)!);
+                long vorher = laufwerk.AvailableFreeSpace;
+                var (code, aus) = NorriRex.Kern.Win.Ausfuehren("dism.exe", "/Online /Cleanup-Image /StartComponentCleanup", 3 * 3600);
+                if (code != 0) z.Hinweis = aus.Trim() != "" ? aus.Trim() : "dism.exe: " + code;
+                z.Frei = Math.Max(0, new DriveInfo(laufwerk.Name).AvailableFreeSpace - vorher);
+                return z;
+        }
+
+        var schutz = Schutz(e);
+        var merk = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
+        var liste = r.Dateien.Where(f => !r.Ausgeschlossen.Contains(f.Pfad)).ToList();
+        long erledigt = 0;
+        foreach (var f in liste)
+        {
+            abbruch.ThrowIfCancellationRequested();
+            melden(Id, erledigt++, liste.Count, z.Frei);
+            // Der Firefox-Verlauf wird geleert, die Datenbank bleibt.
+            if (r.Verlauf.Contains(f.Pfad))
+            {
+                try { z.Frei += FirefoxVerlauf.Leeren(f.Pfad).Bytes; } catch { z.Fehler++; }
+                continue;
+            }
+            if (Geschuetzt(f.Pfad, schutz) || InArbeitPfad(f.Pfad, merk)) continue;
+            try
+            {
+                var datei = new FileInfo(f.Pfad);
+                if (!datei.Exists) continue;
+                if (datei.IsReadOnly) datei.IsReadOnly = false;
+                long groesse = datei.Length;
+                datei.Delete();
+                z.Frei += groesse; z.Dateien++;
+            }
+            // 32 und 33: Freigabe- oder Sperrverletzung, ein anderes Programm hält die Datei.
+            catch (IOException x) when ((x.HResult & 0xFFFF) is 32 or 33) { z.Gesperrt.Add(f); }
+            catch { z.Fehler++; }
+        }
+        melden(Id, erledigt, liste.Count, z.Frei);
+
+        // Leere Ordner, innen vor außen; die Quellordner selbst bleiben.
+        var quellen = Quellen(e).Select(q => q.Ordner.TrimEnd('\\')).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        foreach (var (pfad, alt, stunden) in r.Ordner)
+        {
+            abbruch.ThrowIfCancellationRequested();
+            try
+            {
+                var d = new DirectoryInfo(pfad);
+                if (!d.Exists || quellen.Contains(pfad.TrimEnd('\\')) || d.Attributes.HasFlag(FileAttributes.ReparsePoint)
+                    || (DateTime.Now - alt).TotalHours < stunden || d.EnumerateFileSystemInfos().Any()) continue;
+                d.Delete();
+                z.Ordner++;
+            }
+            catch { }
+        }
+        return z;
+    }
+
     #endregion
 
     // -----------------------------------------------------------------

@@ -27,7 +27,7 @@ public sealed class Ergebnis
     /// </summary>
     public HashSet<string> Verlauf = new(StringComparer.OrdinalIgnoreCase);
     public Dictionary<string, MailOrdner> Mails = new();
-    public List<(string, DateTime, double)> Ordner = new();
+    public List<(string pfad, DateTime alt, double stunden)> Ordner = new();
     /// <summary>
     /// Also compared ignoring case.
     /// </summary>

@@ -34,9 +34,9 @@ public static class Selbsttest
             return 3;
         }
         string daten = Path.Combine(ordner, "daten");
-        string protokoll = Path.Combine(ordner, $"NorriRex-Selbsttest-{Info.Version}.log");
+        string protokoll = Path.Combine(ordner, $"NorriRex-Selbsttest-{Programm.Version}.log");
 
-        log.AppendLine($"LANVEDOR System Cleaner {Info.Version} Selbsttest {DateTime.Now:dd.MM.yyyy HH:mm:ss}");
+        log.AppendLine($"LANVEDOR System Cleaner {Programm.Version} Selbsttest {DateTime.Now:dd.MM.yyyy HH:mm:ss}");
         log.AppendLine($"Ordner: {ordner}   Admin: {Win.IstAdmin()}");
         FileStream? sperre = null;
         try
@@ -63,6 +63,9 @@ public static class Selbsttest
             Datei(Path.Combine(ziel, "wichtig.txt"), 5, alt);
             Directory.SetCreationTime(Path.Combine(muell, "a"), alt);
             Directory.SetCreationTime(tief, alt);
+            // Wine hält keine Erstellzeit und meldet dafür die Änderungszeit.
+            Directory.SetLastWriteTime(Path.Combine(muell, "a"), alt);
+            Directory.SetLastWriteTime(tief, alt);
 
             // Eine Junction auf einen Ordner, der nicht gelöscht werden darf.
             string junction = Path.Combine(muell, "verknuepfung");
