@@ -45,6 +45,11 @@ pids+=($!)
 warten "$ms_port"; warten "$imap_port"
 export LANVEDOR_MAILSERVER=http://127.0.0.1:$ms_port LANVEDOR_IMAP_PORT=$imap_port
 # <<< Mailserver und dovecot
+# Der Ordnerdialog braucht eine Anzeige.
+Xvfb -displayfd 3 -nolisten tcp 3>"$WINEPREFIX/anzeige" 2>/dev/null &
+pids+=($!)
+until [ -s "$WINEPREFIX/anzeige" ]; do sleep 0.1; done
+export DISPLAY=:$(cat "$WINEPREFIX/anzeige")
 
 set +e
 wine out/tests/LanvedorTests.exe 2>&1 | tee out/tests.log

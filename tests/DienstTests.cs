@@ -172,3 +172,35 @@ public sealed class DienstTests
         Assert.Equal(["FEHLER Junction angelegt", "FEHLER Junction selbst nicht gelöscht"], fehler);
     }
 }
+
+/// <summary>Die Ordnerwahl zeigt unter Xvfb den echten Dialog; der Test bestätigt ihn mit OK.</summary>
+public sealed class OrdnerWahlTests
+{
+    delegate bool Fenster(nint h, nint l);
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    static extern bool EnumWindows(Fenster f, nint l);
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    static extern uint GetWindowThreadProcessId(nint h, out uint pid);
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    static extern bool IsWindowVisible(nint h);
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    static extern bool PostMessage(nint h, uint m, nint w, nint l);
+
+    [Fact]
+    public async Task OrdnerWaehlenGibtDenGewaehltenOrdner()
+    {
+        var o = Umgebung.Ordner();
+        var wahl = Task.Run(() => Umgebung.Neu().Rufen("ordnerWaehlen", new { vorschlag = o }));
+        for (int i = 0; i < 100 && !wahl.IsCompleted; i++)
+        {
+            await Task.Delay(200);
+            EnumWindows((h, _) =>
+            {
+                GetWindowThreadProcessId(h, out var pid);
+                if (pid == Environment.ProcessId && IsWindowVisible(h)) PostMessage(h, 0x0111, 1, 0);   // WM_COMMAND, IDOK
+                return true;
+            }, 0);
+        }
+        Assert.Equal(o, (string?)(await wahl)["d"]);
+    }
+}
