@@ -27,6 +27,7 @@ aufraeumen() {
 }
 trap aufraeumen EXIT
 DISPLAY= wineboot -i
+wineserver -w   # erst enden lassen, was ohne Anzeige lief, sonst scheitern spätere Fenster
 export LANVEDOR_APP=$(winepath -w "$PWD/out/app/LanvedorSystemCleaner.exe")
 # >>> Mailserver und dovecot
 dotnet build stubs/MailServer -c Release -o out/mailserver

@@ -73,15 +73,20 @@ public sealed class Wirt : IHost
     {
         // Der Dialog braucht einen STA-Thread; die Anfragen laufen im Pool.
         string? gewaehlt = null;
+        Exception? fehler = null;
         var t = new Thread(() =>
         {
-            using var d = new FolderBrowserDialog { SelectedPath = vorschlag };
-            if (d.ShowDialog() == DialogResult.OK) gewaehlt = d.SelectedPath;
+            try
+            {
+                using var d = new FolderBrowserDialog { SelectedPath = vorschlag };
+                if (d.ShowDialog() == DialogResult.OK) gewaehlt = d.SelectedPath;
+            }
+            catch (Exception x) { fehler = x; }
         });
         t.SetApartmentState(ApartmentState.STA);
         t.Start();
         t.Join();
-        return gewaehlt;
+        return fehler == null ? gewaehlt : throw fehler;
     }
 
     public string Exe => Environment.ProcessPath ?? "";

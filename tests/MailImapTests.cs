@@ -5,6 +5,8 @@ using MailKit.Net.Imap;
 using MailKit.Security;
 using MimeKit;
 
+using static NorriRex.Kern.Tests.Umgebung;
+
 namespace NorriRex.Kern.Tests;
 
 /// <summary>Issue 7: lanvedorMail gegen Dovecot (LANVEDOR_IMAP_PORT, Benutzer test, Kennwort Geheim-1).</summary>
@@ -14,7 +16,6 @@ public sealed class MailImapTests : IDisposable
     static readonly string[] Ids = { "lanvedorMail" };
     readonly string daten = Umgebung.Ordner();
 
-    static JsonNode D(JsonObject a) { Assert.True((bool?)a["ok"], a.ToJsonString()); return a["d"]!; }
 
     static ImapClient Imap()
     {

@@ -1,5 +1,7 @@
 using System.Text.Json.Nodes;
 
+using static NorriRex.Kern.Tests.Umgebung;
+
 namespace NorriRex.Kern.Tests;
 
 /// <summary>Issue 6: lanvedorMailServer gegen den Ersatz-Server (LANVEDOR_MAILSERVER, Daten aus daten/mailserver.json).</summary>
@@ -8,7 +10,6 @@ public sealed class MailServerTests
     static readonly string Adresse = Environment.GetEnvironmentVariable("LANVEDOR_MAILSERVER") ?? "";
     static readonly string[] Ids = { "lanvedorMailServer" };
 
-    static JsonNode D(JsonObject a) { Assert.True((bool?)a["ok"], a.ToJsonString()); return a["d"]!; }
 
     static Task<JsonObject> Testen(Dienst d, string benutzer, string kennwort)
         => d.Rufen("mailServerTesten", new { adresse = Adresse, benutzer, kennwort });

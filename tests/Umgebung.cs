@@ -24,6 +24,13 @@ static class Umgebung
     public static async Task<JsonObject> Rufen(this Dienst d, string m, object? p = null)
         => (JsonObject)JsonNode.Parse(await d.Aufruf(JsonSerializer.Serialize(new { id = 1, m, p })))!;
 
+    /// <summary>Die Daten einer Antwort, die gelingen muss.</summary>
+    public static JsonNode D(JsonObject a)
+    {
+        Assert.True((bool?)a["ok"], a.ToJsonString());
+        return a["d"]!;
+    }
+
     /// <summary>Ein frischer Ordner unter TEMP; TMP richten die Tests selbst auf ihre Ordner.</summary>
     public static string Ordner()
     {

@@ -1,17 +1,14 @@
 using System.Text;
 using System.Text.Json.Nodes;
 
+using static NorriRex.Kern.Tests.Umgebung;
+
 namespace NorriRex.Kern.Tests;
 
 /// <summary>Zeitplan und Aufgaben im Autostart, über den Ersatz der Aufgabenplanung neben den Exes.
 /// Die Aufgabe startet das Programm selbst, darum läuft der Zeitplan über dessen Brücke.</summary>
 public sealed class ZeitplanTests
 {
-    static JsonNode D(JsonObject a)
-    {
-        Assert.True((bool)a["ok"]!, (string?)a["fehler"]);
-        return a["d"]!;
-    }
 
     static JsonNode Taeglich(Bruecke b) =>
         D(b.Rufen("zeitplanSetzen", new { plan = new { art = "taeglich", uhrzeit = "03:00", bereiche = new[] { "benutzerTemp" } } }));
