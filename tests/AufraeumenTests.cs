@@ -83,6 +83,13 @@ public sealed class AufraeumenTests
     }
 
     [Fact]
+    public async Task KomponentenUeberDism()
+    {
+        var r = (await Aufraeumen(Umgebung.Neu(), "komponenten"))["bereiche"]![0]!;
+        Assert.Equal((0L, null), ((long)r["fehler"]!, (string?)r["hinweis"]));
+    }
+
+    [Fact]
     public async Task AbgelaufeneTestzeitSperrtAufraeumen()
     {
         Lizenz.RegistryErsatz = Path.Combine(Umgebung.Ordner(), "erststart.txt");
