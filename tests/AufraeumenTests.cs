@@ -9,9 +9,7 @@ public sealed class AufraeumenTests
     static async Task<JsonNode> Aufraeumen(Dienst d, string id)
     {
         await d.Rufen("scannen", new { ids = new[] { id } });
-        var a = await d.Rufen("aufraeumen", new { ids = new[] { id } });
-        Assert.True((bool)a["ok"]!, (string?)a["fehler"]);
-        return a["d"]!;
+        return Umgebung.D(await d.Rufen("aufraeumen", new { ids = new[] { id } }));
     }
 
     [Fact]
