@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 
 namespace NorriRex.Kern;
@@ -179,9 +180,10 @@ public static class Autostart
             var pfad = d[..(p + 1)];
             var aufgabeName = d[(p + 1)..];
             // Single quotes are doubled because they are the escape inside PowerShell literal
-            // strings.
+            // strings; PowerShell also takes ‘ ’ ‚ ‛ as single quotes.
+            const string q = "['\u2018\u2019\u201A\u201B]";
             var (code, raus) = Win.Ps($"{(an ? "Enable" : "Disable")}-ScheduledTask -TaskPath " +
-                $"'{pfad.Replace("'", "''")}' -TaskName '{aufgabeName.Replace("'", "''")}' -ErrorAction Stop | Out-Null", 60);
+                $"'{Regex.Replace(pfad, q, "$0$0")}' -TaskName '{Regex.Replace(aufgabeName, q, "$0$0")}' -ErrorAction Stop | Out-Null", 60);
             if (code != 0) throw new Exception(raus.Trim() != "" ? raus.Trim() : "Die Aufgabe ließ sich nicht ändern.");
             return;
         }

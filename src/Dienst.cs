@@ -648,8 +648,9 @@ public sealed class Dienst
             // Vom selben Stand aufräumen, den auch die Vorschau gezeigt hat; Alter gilt seit dem Scan.
             if (r == null || (DateTime.Now - r.Zeit).TotalMinutes > 30)
             {
-                r = b.Suchen(Einstellungen, admin, (_, _, _) => { }, t);
-                lock (fundSperre) funde[id] = r;
+                var neu = b.Suchen(Einstellungen, admin, (_, _, _) => { }, t);
+                // Was der Nutzer in der Vorschau ausgeschlossen hat, bleibt auch beim neuen Scan ausgeschlossen.
+                lock (fundSperre) { if (r != null) neu.Ausgeschlossen.UnionWith(r.Ausgeschlossen); funde[id] = r = neu; }
             }
 
             Melden("reinigung", new { id, phase = "start", nr = ++i, von = ids.Count });

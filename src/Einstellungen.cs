@@ -13,7 +13,7 @@ public sealed class Einstellungen
     private readonly string datei, sicherung;
     private readonly object sperre = new();
     private JsonObject daten = new();
-    private DateTime stand = DateTime.MinValue;
+    private DateTime stand = DateTime.MaxValue;   // noch nichts gelesen, auch keine fehlende Hauptdatei
     /// <summary>
     /// False means the last reload gave no reliable state. Setzen refuses to write while it is
     /// false, and the next read retries even if the time stamp is unchanged.
@@ -55,7 +55,9 @@ public sealed class Einstellungen
                 if (File.Exists(sicherung))
                 {
                     JsonObject? nur = Lesen(sicherung, 30);
-                    if (nur != null) daten = nur;
+                    // Eine vorhandene, aber nicht lesbare Sicherung gibt keinen verläßlichen Stand.
+                    if (nur == null) { gelesen = false; return; }
+                    daten = nur;
                 }
                 stand = haupt; gelesen = true;
                 return;

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
 
@@ -38,6 +39,22 @@ public sealed class AufraeumenTests
         Assert.Equal(P("gesperrt.tmp"), (string?)r["gesperrt"]![0]!["p"]);
         Assert.Equal(2L, (long)r["bereiche"]![0]!["ordner"]!);
         Assert.Equal(["aus.log", "gesperrt.tmp", "neu.tmp"], Directory.GetFileSystemEntries(tmp).Select(Path.GetFileName).Order());
+    }
+
+    [Fact]
+    public async Task AusschlussBleibtBeimNeuenScanVorDemAufraeumen()
+    {
+        var tmp = Umgebung.Ordner();
+        var aus = Umgebung.Datei(Path.Combine(tmp, "aus.tmp"), 200, 48);
+        Environment.SetEnvironmentVariable("TMP", tmp);
+        var d = Umgebung.Neu();
+        await d.Rufen("scannen", new { ids = new[] { "benutzerTemp" } });
+        await d.Rufen("ausschliessen", new { id = "benutzerTemp", pfade = new[] { aus } });
+        // Über eine halbe Stunde nach dem Scan: aufraeumen scannt neu.
+        var funde = (Dictionary<string, Ergebnis>)typeof(Dienst).GetField("funde", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(d)!;
+        funde["benutzerTemp"].Zeit = DateTime.Now.AddMinutes(-31);
+        Assert.Equal(0L, (long)Umgebung.D(await d.Rufen("aufraeumen", new { ids = new[] { "benutzerTemp" } }))["frei"]!);
+        Assert.True(File.Exists(aus));
     }
 
     [Fact]

@@ -33,6 +33,22 @@ public sealed class DienstTests
     }
 
     [Fact]
+    public async Task EinstellungSchreibtNichtOhneLesbareSicherung()
+    {
+        var daten = Umgebung.Ordner();
+        var bak = Path.Combine(daten, "einstellungen.json.bak");
+        File.WriteAllText(bak, """{"design":"dunkel","sprache":"en"}""");
+        JsonObject a;
+        using (new FileStream(bak, FileMode.Open, FileAccess.Read, FileShare.None))
+            a = await Umgebung.Neu(daten).Rufen("einstellung", new { s = "design", w = "hell" });
+        Assert.False((bool?)a["ok"], a.ToJsonString());
+        Assert.False(File.Exists(Path.Combine(daten, "einstellungen.json")));
+        // Lesbar tritt die Sicherung an die Stelle der fehlenden Hauptdatei.
+        Umgebung.D(await Umgebung.Neu(daten).Rufen("einstellung", new { s = "design", w = "hell" }));
+        Assert.Equal("en", (string?)new Einstellungen(daten).Alle()["sprache"]);
+    }
+
+    [Fact]
     public async Task LinkUndExplorerLehnenFremdesAb()
     {
         var d = Umgebung.Neu();

@@ -62,9 +62,9 @@ public sealed class ZeitplanTests
               <Actions><Exec><Command>cmd.exe</Command><Arguments>/c exit</Arguments></Exec></Actions>
             </Task>
             """, Encoding.Unicode);
-        Assert.Equal(0, Win.Ausfuehren("schtasks.exe", $"/Create /TN \"\\Lvt\\Anmeldung\" /XML \"{xml}\" /F").code);
+        Assert.Equal(0, Win.Ausfuehren("schtasks.exe", $"/Create /TN \"\\Lvt\\Annas’ Anmeldung\" /XML \"{xml}\" /F").code);
         var d = Umgebung.Neu();
-        const string id = @"aufgabe|\Lvt\Anmeldung";
+        const string id = @"aufgabe|\Lvt\Annas’ Anmeldung";   // ’ beendet in PowerShell wie ' ein Literal
         async Task<JsonNode> Eintrag() =>
             (await d.Rufen("autostartListe"))["d"]!.AsArray().Single(x => (string?)x!["id"] == id)!;
 

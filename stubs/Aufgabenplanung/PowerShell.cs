@@ -14,10 +14,12 @@ static class PowerShell
         int i = Array.FindIndex(a, x => x.Equals("-EncodedCommand", StringComparison.OrdinalIgnoreCase));
         if (i < 0 || i + 1 >= a.Length) return Start.Fehler("Nur -EncodedCommand wird verstanden.");
         var s = Encoding.Unicode.GetString(Convert.FromBase64String(a[i + 1]));
+        // Wie in PowerShell gelten auch ‘ ’ ‚ ‛ als einfache Anführungszeichen; zwei stehen für das zweite.
+        const string q = "'\u2018\u2019\u201A\u201B";
         string? Text(string name)
         {
-            var m = Regex.Match(s, $@"-{name} '((?:[^']|'')*)'");
-            return m.Success ? m.Groups[1].Value.Replace("''", "'") : null;
+            var m = Regex.Match(s, $@"-{name} [{q}]((?:[^{q}]|[{q}]{{2}})*)[{q}]");
+            return m.Success ? Regex.Replace(m.Groups[1].Value, $"[{q}]([{q}])", "$1") : null;
         }
         if (Regex.IsMatch(s, @"Get-ScheduledTask -TaskName '.*\| Get-ScheduledTaskInfo") && Text("TaskName") is { } n)
             return Info(n);
