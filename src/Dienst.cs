@@ -199,7 +199,7 @@ public sealed class Dienst
         var server = (string?)z["serverVersion"] ?? "";
         return new JsonObject
         {
-            ["neu"] = server != "" && Aktualisierung.Neuer(server, "0.2.7"),
+            ["neu"] = server != "" && Aktualisierung.Neuer(server, Programm.Version),
             ["version"] = server,
             ["hinweis"] = (string?)z["versionHinweis"] ?? "",
             ["hinweisEn"] = (string?)z["versionHinweisEn"] ?? ""
@@ -245,15 +245,15 @@ public sealed class Dienst
             case "start":
                 return new
                 {
-                    version = "0.2.7",
-                    produkt = "lanvedor-system-cleaner",
+                    version = Programm.Version,
+                    produkt = Programm.Produkt,
                     shop = "https://vendor.example/product/system-cleaner/",
                     feedback = "https://vendor.example/system-cleaner-feedback/",
                     einst = OhneGeheimes(Einstellungen.Alle()),
                     lizenz = Lizenz.Zustand(),
                     autostart = host.AutostartAn,
                     admin = host.Admin,
-                    wasIstNeu = "Version: 0.2.7\n\nNEU IN 0.2.7\n- LANVEDOR System Cleaner erscheint beim Öffnen in einem Zug, komplett aufgebaut. Vorher kam erst ein graues Fenster, dann Rahmen und Menüs Stück für Stück.\n- Solange er lädt, zeigt ein kleiner Startbildschirm im eingestellten Design Logo, Namen und den echten Ladefortschritt.",
+                    wasIstNeu = Kern.Texte.WasIstNeu,
                     stand = Stand(),
                     bereiche = Bereich.Alle.Select(b => new { id = b.Id, gruppe = b.Gruppe, standard = b.Standard, admin = b.Admin, neustart = b.Neustart, vorhanden = b.Vorhanden(Einstellungen), optionen = b.Optionen.Select(o => new { id = o.id, an = o.vorgabe }), mitAlter = b.MitAlter }),
                     mailServer = LanvedorMail.Oeffentlich(Einstellungen)

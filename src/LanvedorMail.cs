@@ -554,7 +554,7 @@ public static class LanvedorMail
             if(z.Unsicher) // auf Wunsch: Zertifikat nicht prüfen (selbstsigniert)
                 h.ServerCertificateCustomValidationCallback = (_, _, _, _) => true;
             http = new HttpClient(h) { Timeout = TimeSpan.FromSeconds(60) };
-            http.DefaultRequestHeaders.UserAgent.ParseAdd("LANVEDOR-System-Cleaner/0.2.7 (Windows)");
+            http.DefaultRequestHeaders.UserAgent.ParseAdd($"LANVEDOR-System-Cleaner/{Programm.Version} (Windows)");
         }
 
         public void Dispose() => http.Dispose();

@@ -12,9 +12,6 @@ namespace NorriRex.Kern;
 [SupportedOSPlatform("windows")]
 public static class Zeitplan
 {
-    /// <summary>
-    /// This name must stay identical to the literal task name in Info.
-    /// </summary>
     public const string Aufgabe = "LANVEDOR System Cleaner Aufraeumen";
     /// <summary>
     /// Entfernen also deletes this name, so tasks left under the old spelling do not remain.
@@ -146,7 +143,7 @@ public static class Zeitplan
         // -ErrorAction Stop turns a missing task into a non-zero exit. The year check blanks the
         // placeholder time of a task that never ran.
         var (code, aus) = Win.Ps(
-            "$t = Get-ScheduledTask -TaskName 'LANVEDOR System Cleaner Aufraeumen' -ErrorAction Stop; " +
+            $"$t = Get-ScheduledTask -TaskName '{Aufgabe}' -ErrorAction Stop; " +
             "$i = $t | Get-ScheduledTaskInfo; " +
             "[pscustomobject]@{ " +
               "status = \"$($t.State)\"; " +
