@@ -30,7 +30,7 @@ public sealed class Bereich
     static string Env(Environment.SpecialFolder f) => Environment.GetFolderPath(f);
     static string Lokal => Env(Environment.SpecialFolder.LocalApplicationData);
     static string Roaming => Env(Environment.SpecialFolder.ApplicationData);
-    static string Win => Env(Environment.SpecialFolder.Windows);
+    static string Windows => Env(Environment.SpecialFolder.Windows);
     static string ProgData => Env(Environment.SpecialFolder.CommonApplicationData);
 
     static double TempAlter(Einstellungen e)
@@ -246,7 +246,7 @@ public sealed class Bereich
                 {
                     try
                     {
-                        using var proz = System.Diagnostics.Process.GetProcessById(pid);
+                        using var proz = Process.GetProcessById(pid);
                         if (!proz.HasExited) return true; // läuft noch
                     }
                     catch { /* Prozess nicht mehr da – stale */ }
@@ -278,7 +278,7 @@ public sealed class Bereich
     }
 
     /// <summary>Was der Lauf fand.</summary>
-    public Ergebnis Suchen(Einstellungen e, bool admin, Melder melden, System.Threading.CancellationToken abbruch)
+    public Ergebnis Suchen(Einstellungen e, bool admin, Melder melden, CancellationToken abbruch)
     {
         var erg = new Ergebnis { Id = Id };
         // A missing admin right is only flagged; the scan still runs and finds what is readable.
@@ -287,9 +287,7 @@ public sealed class Bereich
         switch (Art)
         {
             case "papierkorb":
-                // This is qualified with the namespace because the static property Win in this
-                // class hides the type of the same name.
-                var (bytes, anzahl) = NorriRex.Kern.Win.PapierkorbStand();
+                var (bytes, anzahl) = Win.PapierkorbStand();
                 erg.Bytes = bytes; erg.Anzahl = anzahl;
                 return erg;
             case "komponenten":
@@ -409,14 +407,14 @@ public sealed class Bereich
     }
 
     /// <summary>Löscht, was Suchen fand und nicht ausgeschlossen ist.</summary>
-    public Reinigung Aufraeumen(Ergebnis r, Einstellungen e, Fortschritt melden, System.Threading.CancellationToken abbruch)
+    public Reinigung Aufraeumen(Ergebnis r, Einstellungen e, Fortschritt melden, CancellationToken abbruch)
     {
         // Ohne Administrator lässt sich nichts für den Neustart vormerken.
-        var z = new Reinigung { Id = Id, Neustart = Neustart && NorriRex.Kern.Win.IstAdmin() };
+        var z = new Reinigung { Id = Id, Neustart = Neustart && Win.IstAdmin() };
         switch (Art)
         {
             case "papierkorb":
-                if (NorriRex.Kern.Win.PapierkorbLeeren()) { z.Frei = r.Bytes; z.Dateien = r.Anzahl; }
+                if (Win.PapierkorbLeeren()) { z.Frei = r.Bytes; z.Dateien = r.Anzahl; }
                 else z.Fehler++;
                 return z;
             case "mail":
@@ -426,7 +424,7 @@ public sealed class Bereich
             case "komponenten":
                 var laufwerk = new DriveInfo(Path.GetPathRoot(Environment.SystemDirectory)!);
                 long vorher = laufwerk.AvailableFreeSpace;
-                var (code, aus) = NorriRex.Kern.Win.Ausfuehren("dism.exe", "/Online /Cleanup-Image /StartComponentCleanup", 3 * 3600);
+                var (code, aus) = Win.Ausfuehren("dism.exe", "/Online /Cleanup-Image /StartComponentCleanup", 3 * 3600);
                 if (code != 0) z.Hinweis = aus.Trim() != "" ? aus.Trim() : "dism.exe: " + code;
                 z.Frei = Math.Max(0, new DriveInfo(laufwerk.Name).AvailableFreeSpace - vorher);
                 return z;
@@ -492,7 +490,7 @@ public sealed class Bereich
     public static readonly List<Bereich> Alle = new()
     {
         new Bereich { Id = "benutzerTemp",  Quellen = e => new() { new(Path.GetTempPath(), "*", true, TempAlter(e), true) } },
-        new Bereich { Id = "windowsTemp",   Admin = true, Quellen = e => new() { new(Path.Combine(Win,"Temp"), "*", true, TempAlter(e), true) } },
+        new Bereich { Id = "windowsTemp",   Admin = true, Quellen = e => new() { new(Path.Combine(Windows,"Temp"), "*", true, TempAlter(e), true) } },
         new Bereich { Id = "papierkorb",    Art = "papierkorb", Neustart = false },
         new Bereich { Id = "miniaturen",    Quellen = _ => new()
         {
@@ -509,15 +507,15 @@ public sealed class Bereich
                 if (l.Count == 0) l.Add(new(Path.Combine(Lokal,"Microsoft\\Windows\\INetCache"), "\u0001nie", false, 0, false));
                 return l;
             } },
-        new Bereich { Id = "windowsUpdate", Admin = true, Art = "update", Quellen = _ => new() { new(Path.Combine(Win,"SoftwareDistribution\\Download"), "*", true, 0, true) } },
+        new Bereich { Id = "windowsUpdate", Admin = true, Art = "update", Quellen = _ => new() { new(Path.Combine(Windows,"SoftwareDistribution\\Download"), "*", true, 0, true) } },
         new Bereich { Id = "lieferopt",     Admin = true, Art = "lieferopt", Neustart = false, Quellen = _ =>
-            { var p = Path.Combine(Win, "ServiceProfiles\\NetworkService\\AppData\\Local\\Microsoft\\Windows\\DeliveryOptimization\\Cache"); return new() { new(p, "*", true, 0, true) }; } },
+            { var p = Path.Combine(Windows, "ServiceProfiles\\NetworkService\\AppData\\Local\\Microsoft\\Windows\\DeliveryOptimization\\Cache"); return new() { new(p, "*", true, 0, true) }; } },
         new Bereich { Id = "protokolle",    Gruppe = "system", Admin = true, Quellen = _ => new()
         {
-            new(Path.Combine(Win,"Logs"), "*.log", true, 168, false),
-            new(Path.Combine(Win,"Logs"), "*.cab", true, 168, false),
-            new(Path.Combine(Win,"debug"), "*.log", false, 168, false),
-            new(Path.Combine(Win,"System32\\LogFiles\\setupcln"), "*", true, 168, true),
+            new(Path.Combine(Windows,"Logs"), "*.log", true, 168, false),
+            new(Path.Combine(Windows,"Logs"), "*.cab", true, 168, false),
+            new(Path.Combine(Windows,"debug"), "*.log", false, 168, false),
+            new(Path.Combine(Windows,"System32\\LogFiles\\setupcln"), "*", true, 168, true),
         } },
         new Bereich { Id = "fehlerberichte", Gruppe = "system", Quellen = _ => new()
         {
@@ -529,13 +527,13 @@ public sealed class Bereich
         } },
         new Bereich { Id = "speicherabbilder", Gruppe = "system", Admin = true, Quellen = _ => new()
         {
-            new(Win, "MEMORY.DMP", false, 0, true),
-            new(Path.Combine(Win,"Minidump"), "*.dmp", false, 0, true),
-            new(Path.Combine(Win,"LiveKernelReports"), "*.dmp", true, 0, false),
+            new(Windows, "MEMORY.DMP", false, 0, true),
+            new(Path.Combine(Windows,"Minidump"), "*.dmp", false, 0, true),
+            new(Path.Combine(Windows,"LiveKernelReports"), "*.dmp", true, 0, false),
             new(Path.Combine(Lokal,"CrashDumps"),     "*.dmp", false, 0, true),
         } },
         new Bereich { Id = "prefetch",      Gruppe = "system", Admin = true, Standard = false, Neustart = false,
-            Quellen = _ => new() { new(Path.Combine(Win,"Prefetch"), "*.pf", false, 0, true) } },
+            Quellen = _ => new() { new(Path.Combine(Windows,"Prefetch"), "*.pf", false, 0, true) } },
         new Bereich { Id = "shader",        Gruppe = "system", Standard = false, Neustart = false, Quellen = _ => new()
         {
             new(Path.Combine(Lokal,"D3DSCache"), "*", true, 0, true), new(Path.Combine(Lokal,"NVIDIA\\DXCache"), "*", true, 0, true),
@@ -546,16 +544,16 @@ public sealed class Bereich
         new Bereich { Id = "komponenten",   Gruppe = "system", Admin = true, Standard = false, Neustart = false, Art = "komponenten" },
         new Bereich { Id = "browserEdge",     Gruppe = "browser", Neustart = false, Prozesse = new[] { "msedge" },
             Optionen = BrowserOpt,
-            Quellen = e => Chromium(e, "browserEdge",     System.IO.Path.Combine(Lokal,"Microsoft\\Edge\\User Data")) },
+            Quellen = e => Chromium(e, "browserEdge",     Path.Combine(Lokal,"Microsoft\\Edge\\User Data")) },
         new Bereich { Id = "browserChrome",   Gruppe = "browser", Neustart = false, Prozesse = new[] { "chrome" },
             Optionen = BrowserOpt,
-            Quellen = e => Chromium(e, "browserChrome",   System.IO.Path.Combine(Lokal,"Google\\Chrome\\User Data")) },
+            Quellen = e => Chromium(e, "browserChrome",   Path.Combine(Lokal,"Google\\Chrome\\User Data")) },
         new Bereich { Id = "browserBrave",    Gruppe = "browser", Neustart = false, Prozesse = new[] { "brave" },
             Optionen = BrowserOpt,
-            Quellen = e => Chromium(e, "browserBrave",    System.IO.Path.Combine(Lokal,"BraveSoftware\\Brave-Browser\\User Data")) },
+            Quellen = e => Chromium(e, "browserBrave",    Path.Combine(Lokal,"BraveSoftware\\Brave-Browser\\User Data")) },
         new Bereich { Id = "browserVivaldi",  Gruppe = "browser", Neustart = false, Prozesse = new[] { "vivaldi" },
             Optionen = BrowserOpt,
-            Quellen = e => Chromium(e, "browserVivaldi",  System.IO.Path.Combine(Lokal,"Vivaldi\\User Data")) },
+            Quellen = e => Chromium(e, "browserVivaldi",  Path.Combine(Lokal,"Vivaldi\\User Data")) },
         new Bereich { Id = "browserOpera",    Gruppe = "browser", Neustart = false, Prozesse = new[] { "opera" },
             Optionen = BrowserOpt,
             Quellen = e => { var l = new List<Quelle>();
