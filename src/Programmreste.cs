@@ -234,7 +234,7 @@ public static class Programmreste
 
             foreach (var o in unter)
             {
-                // Cancellation is checked once per folder. At 251 it is rethrown, while any other
+                // Cancellation is checked once per folder and ends the search, while any other
                 // error only skips that folder.
                 abbruch.ThrowIfCancellationRequested();
                 melden?.Invoke(o.FullName);

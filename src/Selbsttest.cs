@@ -75,7 +75,7 @@ public static class Selbsttest
             Pruefe("Junction angelegt", Directory.Exists(junction), "");
 
             // Held with FileShare.None through the cleanup so that file must end up in Gesperrt.
-            // It is released at 389, or in finally after an exception.
+            // It is released after the marking check, or in finally after an exception.
             sperre = new FileStream(Path.Combine(muell, "gesperrt.tmp"),
                 FileMode.Open, FileAccess.ReadWrite, FileShare.None);
 
