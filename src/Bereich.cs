@@ -196,8 +196,8 @@ public sealed class Bereich
     {
         var liste = new List<string>
         {
-            Path.Combine(Roaming, "LANVEDOR System Cleaner"),
-            Path.Combine(Lokal,   "LANVEDOR System Cleaner"),
+            Path.Combine(Roaming, Programm.Name),
+            Path.Combine(Lokal,   Programm.Name),
         };
         if (e.Alle()["ausnahmen"] is JsonArray a) foreach (var n in a)
             { var s = (string?)n; if (s?.Length > 2) liste.Add(s.TrimEnd('\\')); }

@@ -50,7 +50,7 @@ public static class FirefoxVerlauf
         long vorher = Groesse(places);
         // die Verbindung öffnet ohne Anlegen; fehlende Datei ist eine Ausnahme (keine leere Datei anlegen)
         var csb = new SqliteConnectionStringBuilder { DataSource = places, Mode = SqliteOpenMode.ReadWrite, Pooling = false, DefaultTimeout = 5 };
-        long nurBesuche;
+        long besuche;
         using (var db = new SqliteConnection(csb.ToString()))
         {
             db.Open();
@@ -63,12 +63,12 @@ public static class FirefoxVerlauf
             // Sicherungskopie vor dem Leeren; misslingt sie ohne Datenbankfehler, wird trotzdem geleert
             try
             {
-                string siche = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LANVEDOR System Cleaner", "sicherung");
-                Directory.CreateDirectory(siche);
+                string sicherung = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Programm.Name, "sicherung");
+                Directory.CreateDirectory(sicherung);
                 // The profile folder name keeps the backups of several profiles apart; each run
                 // replaces that profile's previous copy.
                 string kennung = new DirectoryInfo(Path.GetDirectoryName(places)!).Name;
-                string dateiname = Path.Combine(siche, "firefox-" + kennung + "-places.sqlite");
+                string dateiname = Path.Combine(sicherung, "firefox-" + kennung + "-places.sqlite");
                 if (File.Exists(dateiname)) File.Delete(dateiname);
                 var zielcsb = new SqliteConnectionStringBuilder { DataSource = dateiname, Pooling = false };
                 using (var ziel = new SqliteConnection(zielcsb.ToString()))
@@ -91,7 +91,7 @@ public static class FirefoxVerlauf
             }
             foreach (string f in fremd) db.CreateFunction<object?>(f, (object?[]? _) => null);
             // Visits are counted before deleting; this is the second value returned.
-            nurBesuche = Tabelle(db, "moz_historyvisits") ? Zahl(db, "SELECT COUNT(*) FROM moz_historyvisits") : 0L;
+            besuche = Tabelle(db, "moz_historyvisits") ? Zahl(db, "SELECT COUNT(*) FROM moz_historyvisits") : 0L;
 
             // alle Löschungen in einer Transaktion
             using (var tr = db.BeginTransaction())
@@ -143,6 +143,6 @@ public static class FirefoxVerlauf
         SqliteConnection.ClearAllPools();
         // The files can end up larger, e.g. 12 MB before and 13 MB after, so the freed bytes are
         // clamped to 0.
-        return (Math.Max(0, vorher - Groesse(places)), nurBesuche);
+        return (Math.Max(0, vorher - Groesse(places)), besuche);
     }
 }

@@ -181,13 +181,13 @@ public static class Programmreste
         long summe = 0; juengste = DateTime.MinValue; dateien = 0;
         try
         {
-            foreach (var du in new System.IO.DirectoryInfo(ordner).EnumerateFiles("*",
+            foreach (var datei in new DirectoryInfo(ordner).EnumerateFiles("*",
                 new EnumerationOptions { IgnoreInaccessible = true, RecurseSubdirectories = true, AttributesToSkip = FileAttributes.ReparsePoint }))
             {
                 try
                 {
-                    summe += du.Length; dateien++;
-                    if (du.LastWriteTime > juengste) juengste = du.LastWriteTime;
+                    summe += datei.Length; dateien++;
+                    if (datei.LastWriteTime > juengste) juengste = datei.LastWriteTime;
                 }
                 catch { }
                 // Stops after 200,001 files, so size and newest date can be partial for huge
@@ -205,8 +205,8 @@ public static class Programmreste
         var (namen, spuren) = Installiert();
         // Names shorter than 3 characters after Norm are dropped, because they would match almost
         // any folder through Contains.
-        var arbeit = namen.Select(Norm).Where(n => n.Length >= 3).Distinct().ToList();
-        var inUse = InBenutzung();
+        var normierteNamen = namen.Select(Norm).Where(n => n.Length >= 3).Distinct().ToList();
+        var inBenutzung = InBenutzung();
         var vor = DateTime.Now.AddDays(-30);
 
         var ergebnis = new JsonArray();
@@ -222,12 +222,12 @@ public static class Programmreste
         {
             // GetFolderPath returns "" for a folder that does not exist here.
             if (grund == "" || !Directory.Exists(grund)) continue;
-            IEnumerable<System.IO.DirectoryInfo> unter;
+            IEnumerable<DirectoryInfo> unter;
             try
             {
                 // ToList makes enumeration errors surface inside this try instead of later in the
                 // loop.
-                unter = new System.IO.DirectoryInfo(grund).EnumerateDirectories("*",
+                unter = new DirectoryInfo(grund).EnumerateDirectories("*",
                     new EnumerationOptions { IgnoreInaccessible = true }).ToList();
             }
             catch { continue; }
@@ -252,7 +252,7 @@ public static class Programmreste
                     // A folder name inside an installed name always matches (e.g. "vlc" in
                     // "vlcmediaplayer"). The reverse needs both sides at 5 or more characters, so
                     // an installed name like "zoom" never claims "zoomtools".
-                    if (arbeit.Any(x => x.Contains(n)
+                    if (normierteNamen.Any(x => x.Contains(n)
                         || (n.Length >= 5 && n.Contains(x) && x.Length >= 5))) continue; // zu einem Programm gehörig
 
                     string voll = o.FullName;
@@ -260,7 +260,7 @@ public static class Programmreste
                     // installed program.
                     if (spuren.Any(s => s.StartsWith(voll + "\\", StringComparison.OrdinalIgnoreCase)
                         || s.Equals(voll, StringComparison.OrdinalIgnoreCase))) continue;
-                    if (inUse.Any(b => b.StartsWith(voll + "\\", StringComparison.OrdinalIgnoreCase))) continue;
+                    if (inBenutzung.Any(b => b.StartsWith(voll + "\\", StringComparison.OrdinalIgnoreCase))) continue;
 
                     long bytes = Groesse(voll, out var juengste, out var dateien);
                     // Etwas, das in den letzten 30 Tagen geändert wurde, ist
