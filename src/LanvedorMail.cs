@@ -136,7 +136,7 @@ public static class LanvedorMail
         try
         {
             c.Connect(k.Host, k.Port, Sicherheit(k.Sicher), t);
-                    c.Authenticate(k.Benutzer != "" ? k.Benutzer : k.Adresse, kennwort, t);
+            c.Authenticate(k.Benutzer != "" ? k.Benutzer : k.Adresse, kennwort, t);
             return c;
         }
         catch { c.Dispose(); throw; }

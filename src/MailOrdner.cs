@@ -1,7 +1,3 @@
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Text.Json;
-
 namespace NorriRex.Kern;
 
 /// <summary>Ein einzelner Mailordner eines Kontos mit den UIDs seiner Nachrichten.</summary>
