@@ -54,10 +54,10 @@ public sealed class Einstellungen
             {
                 if (File.Exists(sicherung))
                 {
-                    JsonObject? nur = Lesen(sicherung, 30);
+                    JsonObject? ausSicherung = Lesen(sicherung, 30);
                     // Eine vorhandene, aber nicht lesbare Sicherung gibt keinen verläßlichen Stand.
-                    if (nur == null) { gelesen = false; return; }
-                    daten = nur;
+                    if (ausSicherung == null) { gelesen = false; return; }
+                    daten = ausSicherung;
                 }
                 stand = haupt; gelesen = true;
                 return;
