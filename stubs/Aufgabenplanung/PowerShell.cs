@@ -40,7 +40,7 @@ static class PowerShell
         var (letzter, ergebnis) = Speicher.Stand(d);
         Console.WriteLine(new JsonObject
         {
-            ["status"] = Speicher.Status(d, x), ["naechster"] = Naechster(x), ["letzter"] = letzter,
+            ["status"] = Speicher.Status(x, ergebnis), ["naechster"] = Naechster(x), ["letzter"] = letzter,
             ["ergebnis"] = ergebnis, ["exe"] = Speicher.E(x, "Command")?.Value ?? ""
         }.ToJsonString());
         return 0;
@@ -83,7 +83,8 @@ static class PowerShell
             var exec = Speicher.E(x, "Exec");
             liste.Add((JsonNode)new JsonObject
             {
-                ["p"] = p, ["n"] = Path.GetFileNameWithoutExtension(d), ["s"] = Speicher.Status(d, x),
+                ["p"] = p, ["n"] = Path.GetFileNameWithoutExtension(d),
+                ["s"] = Speicher.Status(x, Speicher.Stand(d).ergebnis),
                 ["e"] = Speicher.E(exec, "Command")?.Value ?? "", ["g"] = Speicher.E(exec, "Arguments")?.Value ?? ""
             });
         }

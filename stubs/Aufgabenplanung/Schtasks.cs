@@ -36,7 +36,7 @@ static class Schtasks
         switch (was)
         {
             case "/query":
-                Console.WriteLine($"{tn}  {Speicher.Status(datei, x)}");
+                Console.WriteLine($"{tn}  {Speicher.Status(x, Speicher.Stand(datei).ergebnis)}");
                 return 0;
             case "/delete":
                 File.Delete(datei);

@@ -65,6 +65,7 @@ static class Speicher
     public static void Merken(string datei, string letzter, long ergebnis) =>
         File.WriteAllLines(Lauf(datei), [letzter, ergebnis.ToString()]);
 
-    public static string Status(string datei, XDocument x) =>
-        !An(x) ? "Disabled" : Stand(datei).ergebnis == Laeuft ? "Running" : "Ready";
+    // Aus dem schon gelesenen Ergebnis: ein zweites Lesen könnte schon das Ende des Laufs sehen.
+    public static string Status(XDocument x, long ergebnis) =>
+        !An(x) ? "Disabled" : ergebnis == Laeuft ? "Running" : "Ready";
 }
