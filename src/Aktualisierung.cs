@@ -58,6 +58,8 @@ public sealed class Aktualisierung
         }
 
         var ziel = Path.Combine(Path.GetTempPath(), name);
+        // Die Prüfsumme wächst beim Laden mit, die Datei wird dafür nicht noch einmal gelesen.
+        using var pruefsumme = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         try
         {
             using var antwort = await Netz.GetAsync(adresse, HttpCompletionOption.ResponseHeadersRead);
@@ -69,13 +71,13 @@ public sealed class Aktualisierung
             for (int n; (n = await quelle.ReadAsync(puffer)) > 0;)
             {
                 await aus.WriteAsync(puffer.AsMemory(0, n));
+                pruefsumme.AppendData(puffer, 0, n);
                 fortschritt(geladen += n, gesamt);
             }
         }
         catch (Exception x) { return (false, "Das Update ließ sich nicht laden: " + x.Message, ""); }
 
-        using (var datei = File.OpenRead(ziel))
-            if (Convert.ToHexString(SHA256.HashData(datei)).ToLowerInvariant() == summe) return (true, "", ziel);
+        if (Convert.ToHexString(pruefsumme.GetHashAndReset()).ToLowerInvariant() == summe) return (true, "", ziel);
         File.Delete(ziel);
         return (false, "Die geladene Datei ist beschädigt. Bitte noch einmal laden.", "");
     }
