@@ -426,7 +426,7 @@ public sealed class Bereich
                 long vorher = laufwerk.AvailableFreeSpace;
                 var (code, aus) = Win.Ausfuehren("dism.exe", "/Online /Cleanup-Image /StartComponentCleanup", 3 * 3600);
                 if (code != 0) z.Hinweis = aus.Trim() != "" ? aus.Trim() : "dism.exe: " + code;
-                z.Frei = Math.Max(0, new DriveInfo(laufwerk.Name).AvailableFreeSpace - vorher);
+                z.Frei = Math.Max(0, laufwerk.AvailableFreeSpace - vorher);
                 return z;
         }
 
